@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalneTix.Siswa
+{
+    public partial class App : Application
+    {
+    }
+}
