@@ -153,6 +153,33 @@ namespace JalneTix.Shared.Tests
         }
 
         [Fact]
+        public async Task Connecting_again_while_the_old_link_handles_a_message_keeps_the_new_link()
+        {
+            string first = "{\"Type\":\"BroadcastStart\"}";
+            var reconnected = new TaskCompletionSource<bool>();
+            var messages = new BlockingCollection<string>();
+            _client.OnMessageReceived += json =>
+            {
+                messages.Add(json);
+                // The old link's read loop is still in its handler while the client connects again.
+                if (json == first) reconnected.Task.Wait(Wait);
+            };
+            NetworkStream oldServer = await ConnectAsync();
+            await oldServer.WriteAsync(Frame(Encoding.UTF8.GetBytes(first)));
+            Assert.True(messages.TryTake(out string got, Wait));
+
+            NetworkStream server = await ConnectAsync();
+            reconnected.SetResult(true);
+            // Time for the old read loop to leave its handler and end.
+            await Task.Delay(300);
+            await server.WriteAsync(Frame(Encoding.UTF8.GetBytes("{\"Type\":\"BroadcastStop\"}")));
+
+            Assert.True(messages.TryTake(out got, Wait));
+            Assert.Equal("{\"Type\":\"BroadcastStop\"}", got);
+            Assert.True(_client.IsConnected);
+        }
+
+        [Fact]
         public async Task Connecting_to_a_port_where_nothing_listens_throws()
         {
             int port = Port;

@@ -137,9 +137,9 @@ namespace JalneTix.Shared.Networking
                         }
                     }
                 }
-                // Runs whenever the loop exits, including on cancellation, so OnDisconnected can
-                // fire twice when Disconnect started the shutdown.
-                Disconnect();
+                // Only when this link ended by itself: a cancelled token means Disconnect already ran,
+                // and a later ConnectAsync may have set up a new link that this call would close.
+                if (!token.IsCancellationRequested) Disconnect();
             }
         }
 
