@@ -25,9 +25,9 @@ namespace JalneTix.Siswa
         {
             InitializeComponent();
             
-            // A null or empty expected PIN falls back to the default PIN, so the match check in
-            // SubmitPrint always runs for dialogs built here.
-            this.ExpectedPin = string.IsNullOrEmpty(expectedPin) ? "123456" : expectedPin;
+            // With a null or empty expected PIN no PIN matches in SubmitPrint, so nothing is
+            // approved until the caller knows the proctor's PIN.
+            this.ExpectedPin = expectedPin;
 
             if (availablePrinters != null && availablePrinters.Count > 0)
             {
@@ -130,7 +130,7 @@ namespace JalneTix.Siswa
             }
 
             // Check if PIN matches the expected PIN exactly
-            if (!string.IsNullOrEmpty(ExpectedPin) && pin != ExpectedPin)
+            if (string.IsNullOrEmpty(ExpectedPin) || pin != ExpectedPin)
             {
                 TxtStatus.Text = "❌ PIN Pengawas Salah! Silakan tanyakan PIN ke Guru/Pengawas.";
                 TxtPin.SelectAll();
